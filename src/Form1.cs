@@ -363,9 +363,11 @@ namespace _RRC_Manager
 
         delegate void InitProgressBarCallBack(int Min, int Max, int Step);
 
+        // The bar helpers ask the form whether to Invoke: Mono answers InvokeRequired false for a
+        // control that has no handle yet, as a hidden bar, on any thread.
         protected void initProgressBarFirmware(int Min, int Max, int Step)
         {
-            if (this.progressBarFirmware.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 InitProgressBarCallBack InvokeDelegate = new InitProgressBarCallBack(initProgressBarFirmware);
                 this.Invoke(InvokeDelegate, Min, Max, Step);
@@ -381,7 +383,7 @@ namespace _RRC_Manager
         }
         protected void initProgressBarSetup(int Min, int Max, int Step)
         {
-            if (this.progressBarSetup.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 InitProgressBarCallBack InvokeDelegate = new InitProgressBarCallBack(initProgressBarSetup);
                 this.Invoke(InvokeDelegate, Min, Max, Step);
@@ -400,7 +402,7 @@ namespace _RRC_Manager
 
         protected void stepProgressBarFirmware()
         {
-            if (this.progressBarFirmware.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 InitProgressBarCallBack2 InvokeDelegate = new InitProgressBarCallBack2(stepProgressBarFirmware);
                 this.Invoke(InvokeDelegate);
@@ -413,7 +415,7 @@ namespace _RRC_Manager
 
         protected void stepProgressBarSetup()
         {
-            if (this.progressBarSetup.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 InitProgressBarCallBack2 InvokeDelegate = new InitProgressBarCallBack2(stepProgressBarSetup);
                 this.Invoke(InvokeDelegate);
@@ -428,7 +430,7 @@ namespace _RRC_Manager
 
         public void showStepbarFirmware(Boolean Show)
         {
-            if (this.progressBarFirmware.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 InitProgressBarCallBack3 InvokeDelegate = new InitProgressBarCallBack3(showStepbarFirmware);
                 this.Invoke(InvokeDelegate, Show);
@@ -441,7 +443,7 @@ namespace _RRC_Manager
 
         public void showStepbarSetup(Boolean Show)
         {
-            if (this.progressBarSetup.InvokeRequired)
+            if (this.InvokeRequired)
             {
                 InitProgressBarCallBack3 InvokeDelegate = new InitProgressBarCallBack3(showStepbarSetup);
                 this.Invoke(InvokeDelegate, Show);
