@@ -72,20 +72,27 @@ namespace RRCManager.Tests
         /// <summary>
         /// Pumps this thread's messages, as the program's loop would, until the condition holds.
         /// </summary>
-        private static void WaitFor(Func<bool> condition)
+        private static void WaitFor(Func<bool> condition, bool pump = true)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (!condition())
             {
                 Assert.True(clock.ElapsedMilliseconds < 15000, "timed out");
-                Application.DoEvents();
+                if (pump)
+                {
+                    Application.DoEvents();
+                }
                 Thread.Sleep(10);
             }
         }
 
+        /// <summary>
+        /// Waits, without pumping, for a dialog that another thread shows: Mono's X11 driver can
+        /// crash when two threads paint at once.
+        /// </summary>
         private static T OpenDialog<T>() where T : Form
         {
-            WaitFor(() => Application.OpenForms.OfType<T>().Any(f => f.Visible));
+            WaitFor(() => Application.OpenForms.OfType<T>().Any(f => f.Visible), false);
             return Application.OpenForms.OfType<T>().First();
         }
 
@@ -206,11 +213,15 @@ namespace RRCManager.Tests
         public void GetSetupEditsAndWritesTheSetup()
         {
             Plug("3");
-            using (Form1 form = Shown())
+            using (Form1 form = new Form1())
             {
-                Click(form, 2, "buttonGetSetup");
-                SetupForm1 editor = OpenDialog<SetupForm1>();
+                // Clicked unshown: Mono's X11 driver can crash when this thread paints while the
+                // worker's thread shows the editor.
+                typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(Get<Button>(form, "buttonGetSetup"), new object[] { EventArgs.Empty });
+                WaitFor(() => Status(form).StartsWith("Setup fetched"));
                 Assert.Equal("Setup fetched, length: 4 bytes, SW version: 1.2!", Status(form));
+                SetupForm1 editor = OpenDialog<SetupForm1>();
                 editor.Invoke((MethodInvoker)delegate
                 {
                     Assert.Equal("11 22 33 44", Get<TextBox>(editor, "textBoxSetup").Text);
@@ -220,6 +231,7 @@ namespace RRCManager.Tests
 
                 WaitFor(() => Status(form).StartsWith("Setup saved"));
                 Assert.Contains("setup=00 00 01 02 11 22 AB CD", File.ReadAllLines(device));
+                WaitFor(() => Status(form) == "RRC connected!");
             }
         }
 
@@ -253,26 +265,23 @@ namespace RRCManager.Tests
         public void TerminalSendsLinesToTheDeviceAndShowsItsReplies()
         {
             Plug("2");
-            using (Form1 form = Shown())
+            using (Form1 form = new Form1())
             {
-                Get<ToolStripMenuItem>(form, "showToolStripMenuItem").PerformClick();
-                Terminal terminal = OpenDialog<Terminal>();
-                Assert.False(Get<ToolStripMenuItem>(form, "showToolStripMenuItem").Enabled);
+                // As Form1's TerminalThreadProc sets it up, shown on this thread: Mono's X11
+                // driver may crash when a dialog's thread ends beside a test's message pump.
+                Terminal terminal = Get<Terminal>(form, "term");
+                terminal.initTerminal(true, Get<HIDfunctions>(form, "HIDfunc"));
+                terminal.Show();
+                TextBox input = Get<TextBox>(terminal, "textBoxInput");
+                input.Text = "version";
+                Get<Button>(terminal, "buttonSend").PerformClick();
+                string output = Get<TextBox>(terminal, "textBoxOutput").Text;
+                Assert.Equal("> version" + Environment.NewLine + "version" + Environment.NewLine, output);
 
-                terminal.Invoke((MethodInvoker)delegate
-                {
-                    TextBox input = Get<TextBox>(terminal, "textBoxInput");
-                    input.Text = "version";
-                    Get<Button>(terminal, "buttonSend").PerformClick();
-                    string output = Get<TextBox>(terminal, "textBoxOutput").Text;
-                    Assert.Equal("> version" + Environment.NewLine + "version" + Environment.NewLine, output);
-
-                    input.Text = string.Empty;
-                    Get<Button>(terminal, "buttonSend").PerformClick();
-                    Assert.Equal(output, Get<TextBox>(terminal, "textBoxOutput").Text);
-                    terminal.Close();
-                });
-                WaitFor(() => Get<ToolStripMenuItem>(form, "showToolStripMenuItem").Enabled);
+                input.Text = string.Empty;
+                Get<Button>(terminal, "buttonSend").PerformClick();
+                Assert.Equal(output, Get<TextBox>(terminal, "textBoxOutput").Text);
+                terminal.Dispose();
             }
         }
     }
