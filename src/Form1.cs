@@ -217,6 +217,7 @@ namespace _RRC_Manager
                                         this.textStatus("Failed saving setup info: " + ErrMsg);
                                     }
                                 }
+                                SF1.Dispose();
                                 break;                                
                             default:
                                 break;
@@ -618,14 +619,20 @@ namespace _RRC_Manager
 
         private void buttonBurnSW_Click(object sender, EventArgs e)
         {            
-            // RunWorkerAsync throws InvalidOperationException if this worker is still busy.
-            this.SWUpdateBackgroundWorker.RunWorkerAsync();
+            // A click while this worker is still busy is ignored: RunWorkerAsync would throw.
+            if (!this.SWUpdateBackgroundWorker.IsBusy)
+            {
+                this.SWUpdateBackgroundWorker.RunWorkerAsync();
+            }
         }
 
         private void button1_Click(object sender, EventArgs e)
         {
-            // RunWorkerAsync throws InvalidOperationException if this worker is still busy.
-            this.SetupGetterBackgroundWorker.RunWorkerAsync();
+            // A click while this worker is still busy is ignored: RunWorkerAsync would throw.
+            if (!this.SetupGetterBackgroundWorker.IsBusy)
+            {
+                this.SetupGetterBackgroundWorker.RunWorkerAsync();
+            }
         }
 
         private void OnFormClosed(object sender, FormClosedEventArgs e)
@@ -706,7 +713,11 @@ namespace _RRC_Manager
         {
             // Cleared before the worker starts, so no old text remains if the fetch fails.
             textBoxNetInfo.Clear();
-            NetinfoGetterBackgroundWorker.RunWorkerAsync();
+            // A click while this worker is still busy is ignored: RunWorkerAsync would throw.
+            if (!NetinfoGetterBackgroundWorker.IsBusy)
+            {
+                NetinfoGetterBackgroundWorker.RunWorkerAsync();
+            }
         }
 
         private void OnTabPageIndexChanged(object sender, EventArgs e)

@@ -148,6 +148,8 @@ namespace RRCManager.Tests
             using (Form1 form = Shown())
             {
                 Click(form, 3, "buttonGetNetInfo");
+                // A second click during the fetch is ignored.
+                Click(form, 3, "buttonGetNetInfo");
                 WaitFor(() => Status(form) == "Net info fetched");
                 Assert.Equal("IP: 192.0.2.20\r\nMask: 255.255.255.0", Get<TextBox>(form, "textBoxNetInfo").Text);
             }
@@ -181,6 +183,8 @@ namespace RRCManager.Tests
             using (Form1 form = Shown())
             {
                 Get<TextBox>(form, "textBoxSWPath").Text = path;
+                Click(form, 1, "buttonBurnSW");
+                // A second click during the transfer is ignored.
                 Click(form, 1, "buttonBurnSW");
                 WaitFor(() => Status(form).StartsWith("New firmware successfully transferred!"));
                 Assert.Equal(image, File.ReadAllBytes(device + ".bin"));
@@ -217,11 +221,13 @@ namespace RRCManager.Tests
             {
                 // Clicked unshown: Mono's X11 driver can crash when this thread paints while the
                 // worker's thread shows the editor.
-                typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(Get<Button>(form, "buttonGetSetup"), new object[] { EventArgs.Empty });
+                MethodInfo onClick = typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                onClick.Invoke(Get<Button>(form, "buttonGetSetup"), new object[] { EventArgs.Empty });
                 WaitFor(() => Status(form).StartsWith("Setup fetched"));
                 Assert.Equal("Setup fetched, length: 4 bytes, SW version: 1.2!", Status(form));
                 SetupForm1 editor = OpenDialog<SetupForm1>();
+                // A second click while the editor is open is ignored.
+                onClick.Invoke(Get<Button>(form, "buttonGetSetup"), new object[] { EventArgs.Empty });
                 editor.Invoke((MethodInvoker)delegate
                 {
                     Assert.Equal("11 22 33 44", Get<TextBox>(editor, "textBoxSetup").Text);
