@@ -114,7 +114,7 @@ namespace _RRC_Manager
             this.buttonGetSetup.TabIndex = 9;
             this.buttonGetSetup.Text = "Get setup";
             this.buttonGetSetup.UseVisualStyleBackColor = true;
-            this.buttonGetSetup.Click += new EventHandler(this.button1_Click);
+            this.buttonGetSetup.Click += new EventHandler(this.buttonGetSetup_Click);
             this.tabControl1.Controls.Add(this.tabPage1);
             this.tabControl1.Controls.Add(this.tabPage2);
             this.tabControl1.Controls.Add(this.tabPage3);

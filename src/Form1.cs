@@ -626,7 +626,7 @@ namespace _RRC_Manager
             }
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void buttonGetSetup_Click(object sender, EventArgs e)
         {
             // A click while this worker is still busy is ignored: RunWorkerAsync would throw.
             if (!this.SetupGetterBackgroundWorker.IsBusy)
