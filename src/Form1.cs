@@ -399,13 +399,13 @@ namespace _RRC_Manager
             }
         }
 
-        delegate void InitProgressBarCallBack2();
+        delegate void StepProgressBarCallBack();
 
         protected void stepProgressBarFirmware()
         {
             if (this.InvokeRequired)
             {
-                InitProgressBarCallBack2 InvokeDelegate = new InitProgressBarCallBack2(stepProgressBarFirmware);
+                StepProgressBarCallBack InvokeDelegate = new StepProgressBarCallBack(stepProgressBarFirmware);
                 this.Invoke(InvokeDelegate);
             }
             else
@@ -418,7 +418,7 @@ namespace _RRC_Manager
         {
             if (this.InvokeRequired)
             {
-                InitProgressBarCallBack2 InvokeDelegate = new InitProgressBarCallBack2(stepProgressBarSetup);
+                StepProgressBarCallBack InvokeDelegate = new StepProgressBarCallBack(stepProgressBarSetup);
                 this.Invoke(InvokeDelegate);
             }
             else
@@ -427,13 +427,13 @@ namespace _RRC_Manager
             }
         }
 
-        delegate void InitProgressBarCallBack3(Boolean Show);
+        delegate void ShowProgressBarCallBack(Boolean Show);
 
         public void showStepbarFirmware(Boolean Show)
         {
             if (this.InvokeRequired)
             {
-                InitProgressBarCallBack3 InvokeDelegate = new InitProgressBarCallBack3(showStepbarFirmware);
+                ShowProgressBarCallBack InvokeDelegate = new ShowProgressBarCallBack(showStepbarFirmware);
                 this.Invoke(InvokeDelegate, Show);
             }
             else
@@ -446,7 +446,7 @@ namespace _RRC_Manager
         {
             if (this.InvokeRequired)
             {
-                InitProgressBarCallBack3 InvokeDelegate = new InitProgressBarCallBack3(showStepbarSetup);
+                ShowProgressBarCallBack InvokeDelegate = new ShowProgressBarCallBack(showStepbarSetup);
                 this.Invoke(InvokeDelegate, Show);
             }
             else
