@@ -336,11 +336,11 @@ namespace _RRC_Manager
             }
         }
 
-        protected void setButtonGetNetinfo(bool Enabled)
+        protected void setButtonGetNetinfoEnabled(bool Enabled)
         {
             if (this.buttonGetNetInfo.InvokeRequired)
             {
-                SetEnabled InvokeDelegate = new SetEnabled(setButtonGetNetinfo);
+                SetEnabled InvokeDelegate = new SetEnabled(setButtonGetNetinfoEnabled);
                 this.Invoke(InvokeDelegate, Enabled);
             }
             else
@@ -689,11 +689,11 @@ namespace _RRC_Manager
 
         private void ButtonManager(bool Enable)
         {
-            set_showToolStripMenuItemEnabled(Enable);
+            setShowToolStripMenuItemEnabled(Enable);
 
             setButtonGetSWVersionEnabled(Enable);
             setButtonGetSetupEnabled(Enable);
-            setButtonGetNetinfo(Enable);
+            setButtonGetNetinfoEnabled(Enable);
 
             // On attach, Update is enabled for any non-empty path. Whether the file exists is
             // checked only in OnSWPathChanged.
@@ -731,11 +731,11 @@ namespace _RRC_Manager
         }
 
 
-        protected void set_showToolStripMenuItemEnabled(bool Enabled)
+        protected void setShowToolStripMenuItemEnabled(bool Enabled)
         {
             if (this.menuStripMain.InvokeRequired)
             {
-                SetEnabled InvokeDelegate = new SetEnabled(set_showToolStripMenuItemEnabled);
+                SetEnabled InvokeDelegate = new SetEnabled(setShowToolStripMenuItemEnabled);
                 this.Invoke(InvokeDelegate, Enabled);
             }
             else
@@ -747,7 +747,7 @@ namespace _RRC_Manager
 
         private void OnTerminalMenu(object sender, EventArgs e)
         {
-            set_showToolStripMenuItemEnabled(false);
+            setShowToolStripMenuItemEnabled(false);
             // The terminal runs as a modal dialog on its own thread with its own message loop, so
             // the main form keeps responding. The menu item stays disabled until that dialog
             // closes.
@@ -765,7 +765,7 @@ namespace _RRC_Manager
 
             term.initTerminal(true, HIDfunc);
             term.ShowDialog();
-            set_showToolStripMenuItemEnabled(true);
+            setShowToolStripMenuItemEnabled(true);
         }
     }
 }
