@@ -19,7 +19,7 @@ namespace _RRC_Manager
         }
         private void InitializeComponent()
         {
-            ComponentResourceManager component = new ComponentResourceManager(typeof(Form1));
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(Form1));
             this.textBoxSWVersion = new TextBox();
             this.label1 = new Label();
             this.buttonGetSWVersion = new Button();
@@ -219,7 +219,7 @@ namespace _RRC_Manager
             base.Controls.Add(this.tabControl1);
             base.Controls.Add(this.textBoxStatus);
             base.Controls.Add(this.menuStripMain);
-            base.Icon = (Icon) component.GetObject("$this.Icon");
+            base.Icon = (Icon) resources.GetObject("$this.Icon");
             base.Name = "Form1";
             base.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "RRC Manager v1.0 by Samplecorp AB 2009(c)";
