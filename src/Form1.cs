@@ -104,7 +104,6 @@ namespace _RRC_Manager
         {
             try
             {               
-                string ErrMsg = string.Empty;
                 string Netinfo = string.Empty;
                 
                 try
@@ -572,8 +571,7 @@ namespace _RRC_Manager
                                     "Module: " + moduleName +
                                     Environment.NewLine +
                                     "Method: " + e.TargetSite.Name;
-                string message2 = "Unexpected Exception";
-                MessageBox.Show(message, message2, MessageBoxButtons.OK);
+                MessageBox.Show(message, "Unexpected Exception", MessageBoxButtons.OK);
             }
             catch (Exception)
             {
